@@ -1,6 +1,6 @@
 namespace TorriVel.Imager.Core;
 public static class InstallationGuides {
-    public static InstallationKind Kind(ImageVariant? image,bool localImage) => localImage||image is null?InstallationKind.OtherImage:image.Product=="pc"?InstallationKind.FydeOSPC:InstallationKind.TorriVelDevice;
+    public static InstallationKind Kind(ImageVariant? image,bool localImage) => localImage||image is null?InstallationKind.Other:image.Product=="pc"?InstallationKind.Pc:InstallationKind.Device;
     private static string Help(bool chinese)=>$"https://vendor.{(chinese?"cn":"intl")}.example/help/knowledge-base/";
     public static string PC(bool chinese)=>Help(chinese)+"installation-guides/os-for-pc/install-os-for-pc/";
     public static string Troubleshooting(bool chinese)=>Help(chinese)+"installation-guides/troubleshooting/installation-error-solutions/";

@@ -1,0 +1,2 @@
+namespace TorriVel.Imager.Core;
+public enum InstallationKind { Pc, Device, Other }
