@@ -11,13 +11,14 @@ using Xunit;
 namespace TorriVel.Imager.Tests
 {
     // Runs HelperClient against the stand-in writer helper in helper/ of the test output, with drive files made here.
-    public class WriterTests
+    public class WriterTests : IDisposable
     {
         private const string Drive = "physical-drive-3-0123456789abcdef";
         private readonly string drives = Served.Folder();
         private readonly HelperClient helper = new HelperClient();
 
         public WriterTests() { Environment.SetEnvironmentVariable("TORRIVEL_IMAGER_DRIVES", drives); }
+        public void Dispose() { Directory.Delete(drives, true); }
 
         private string MakeDrive(string id, long capacity)
         {
@@ -68,8 +69,8 @@ namespace TorriVel.Imager.Tests
         [Fact]
         public async Task CancellingDuringWritingStopsTheWriter()
         {
-            MakeDrive(Drive, 64L * 1024 * 1024);
-            var (image, path, _) = await CompressedImage(64 * 1024 * 1024, zeros: true);
+            MakeDrive(Drive, 128L * 1024 * 1024);
+            var (image, path, _) = await CompressedImage(128 * 1024 * 1024, zeros: true);
             var target = (await helper.ListTargetsAsync(CancellationToken.None)).Single();
             using (var cancel = new CancellationTokenSource())
             {
