@@ -40,6 +40,9 @@ namespace TorriVel.Imager.Tests
             profile.Model = "Surface Pro 7";
             flow = ThisPc(profile, "integrated");
             Assert.Equal(("you-surface-pro-7", "exact-device"), (flow.Image?.Id, flow.Reason));
+            var desktop = new DeviceProfile { Cpu = "AMD Ryzen 7 5800X 8-Core Processor", GpuPciIds = new[] { "1002:73bf" }, GpuNames = new[] { "AMD Radeon RX 6800 XT" } };
+            flow = ThisPc(desktop, SelectionFlow.DefaultGraphics(desktop));
+            Assert.Equal(("pc-amd-graphics", "amd-graphics", SelectionNext.Recommendation), (flow.Image?.Id, flow.Reason, flow.Next));
         }
 
         [Fact]
@@ -59,6 +62,7 @@ namespace TorriVel.Imager.Tests
         [InlineData("AMD Ryzen 5 5600G", "amd", "pc-amd-graphics", "try-amd", true)]
         [InlineData("AMD Ryzen 5 5600G", "integrated", "pc-amd-graphics", "try-amd", true)]
         [InlineData("Intel Celeron N4020", "integrated", "pc-intel-slim", "efficient-intel", false)]
+        [InlineData("Intel Core i5-7Y54", "integrated", "pc-intel-modern", "modern-intel", false)]
         [InlineData("Intel Core i5-8250U", "nvidia", null, "nvidia", false)]
         [InlineData("Intel Core i7-9700F", "integrated", null, "discrete-graphics-required", false)]
         [InlineData("Intel Core i5-4200U", "integrated", null, "legacy-intel", false)]
@@ -85,6 +89,7 @@ namespace TorriVel.Imager.Tests
             Assert.Equal("Intel Core i5-8250U", ProcessorNames.Search("8250u").First());
             Assert.Contains("Intel Core i5-8250U", ProcessorNames.Similar("i5-8250Y"));
             Assert.Equal("AMD Ryzen 5 5600G", ProcessorNames.CanonicalName("AMD Ryzen 5 5600G with Radeon Graphics"));
+            Assert.Equal("Intel Core i5-12400", ProcessorNames.CanonicalName("12th Gen Intel(R) Core(TM) i5-12400"));
         }
     }
 }

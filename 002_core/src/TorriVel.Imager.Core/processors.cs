@@ -86,7 +86,7 @@ namespace TorriVel.Imager.Core
             if (value == null || value.Length > 160) return "";
             try { value = value.Replace("®", "").Replace("™", "").Normalize(NormalizationForm.FormKC).ToUpperInvariant(); }
             catch (ArgumentException) { return ""; }
-            value = Regex.Replace(value, @"\(R\)|\(TM\)|\bPROCESSOR\b|\bCPU\b.*$|\bWITH\s+RADEON\b.*$|@.*$", " ");
+            value = Regex.Replace(value, @"\(R\)|\(TM\)|\bPROCESSOR\b|\bCPU\b.*$|\bWITH\s+RADEON\b.*$|@.*$|\b\d+(?:ST|ND|RD|TH)\s+GEN\b|\b\d+-CORE\b.*$", " ");
             value = value.Replace("英特尔", " INTEL ").Replace("酷睿", " CORE ").Replace("锐龙", " RYZEN ")
                          .Replace("赛扬", " CELERON ").Replace("奔腾", " PENTIUM ").Replace("速龙", " ATHLON ");
             value = Regex.Replace(value, @"\bR([3579])(?=\b|[- ])", "RYZEN $1");

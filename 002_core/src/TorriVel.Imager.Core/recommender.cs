@@ -126,7 +126,7 @@ namespace TorriVel.Imager.Core
             }
             else
             {
-                Match mCore = Regex.Match(text, @"\b(?:CORE\s+)?M[357]\s*-?\s*([67])Y\d{2}\b");
+                Match mCore = Regex.Match(text, @"\b(?:CORE\s+)?(?:M[357]|I[57])\s*-?\s*([67])Y\d{2}\b");
                 if (mCore.Success)
                 {
                     generation = int.Parse(mCore.Groups[1].Value);
