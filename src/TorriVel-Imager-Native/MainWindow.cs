@@ -180,14 +180,13 @@ namespace TorriVel.Imager.Windows {
                 BorderBrush = UiTheme.Line, BorderThickness = new Thickness(0, 0, 0, 1) };
             DockPanel.SetDock(brand, Dock.Top); outer.Children.Add(brand);
             var footer = new DockPanel { Margin = new Thickness(28, 4, 18, 4) };
-            var diagnostics = Button("诊断日志", "Diagnostics", () => { Diagnostics.Open(); return Task.CompletedTask; },
+            diagnosticsButton = Button("诊断日志", "Diagnostics", () => { Diagnostics.Open(); return Task.CompletedTask; },
                 false, "\uE9D9");
-            diagnosticsButton = diagnostics;
-            diagnostics.Background = Brushes.Transparent;
-            diagnostics.BorderThickness = new Thickness(0);
-            diagnostics.FontSize = 12;
-            diagnostics.MinHeight = 32;
-            DockPanel.SetDock(diagnostics, Dock.Right); footer.Children.Add(diagnostics);
+            diagnosticsButton.Background = Brushes.Transparent;
+            diagnosticsButton.BorderThickness = new Thickness(0);
+            diagnosticsButton.FontSize = 12;
+            diagnosticsButton.MinHeight = 32;
+            DockPanel.SetDock(diagnosticsButton, Dock.Right); footer.Children.Add(diagnosticsButton);
             footerStatus.Foreground = UiTheme.Muted;
             footerStatus.FontSize = 12; footerStatus.VerticalAlignment = VerticalAlignment.Center;
             AutomationProperties.SetAutomationId(footerStatus, "AppVersion");
@@ -278,7 +277,7 @@ namespace TorriVel.Imager.Windows {
                 Grid.SetColumn(cell, i);
                 steps.Children.Add(cell);
             }
-            footerStatus.Text = $"0.8.1  ·  Windows x64";
+            footerStatus.Text = "0.8.1  ·  Windows x64";
         }
 
         private TextBlock Text(string text, double size = 14, Brush colour = null) => new TextBlock {
@@ -318,7 +317,7 @@ namespace TorriVel.Imager.Windows {
             };
             Grid.SetColumn(label, 1);
             grid.Children.Add(label);
-	            var b = new Button {
+	            var button = new Button {
                 Content = grid,
 	                Padding = new Thickness(18, 12, 18, 12),
 	                Margin = new Thickness(0, 4, 10, 4),
@@ -328,13 +327,13 @@ namespace TorriVel.Imager.Windows {
 	                Foreground = primary ? Brushes.White : UiTheme.Ink,
 	                BorderBrush = primary ? accent : UiTheme.Line,
 	                BorderThickness = new Thickness(1),
-	                Cursor = System.Windows.Input.Cursors.Hand
+	                Cursor = Cursors.Hand
 	            };
-            AutomationProperties.SetName(b, T(chinese, english));
+            AutomationProperties.SetName(button, T(chinese, english));
             if (english == "Back" || english == "Refresh") { if (glyph != null) {
-                    b.Content = UiTheme.Icon(glyph, 17, UiTheme.Ink); b.Width = 44; b.Height = 44; b.Padding = new Thickness(0); b.ToolTip = T(chinese, english); } }
-	            b.Click += async (_, _) => { try { await action(); } catch (Exception error) { ShowError(error); } };
-            return b;
+                    button.Content = UiTheme.Icon(glyph, 17, UiTheme.Ink); button.Width = 44; button.Height = 44; button.Padding = new Thickness(0); button.ToolTip = T(chinese, english); } }
+	            button.Click += async (_, _) => { try { await action(); } catch (Exception error) { ShowError(error); } };
+            return button;
         }
 
         private void Actions(params Button[] buttons) {
@@ -424,11 +423,10 @@ namespace TorriVel.Imager.Windows {
             try {
                     Task<DeviceProfile> probe = Task.Run(HardwareProbe.Read);
                     Task probeDeadline = Task.Delay(10000, cancel.Token);
-                    ImageCatalogue signedCatalogue = await SignedCatalogue.LoadAsync(
+                    catalogue = await SignedCatalogue.LoadAsync(
                         Path.Combine(RuntimePaths.Directory, "configuration"),
                         Path.Combine(Diagnostics.DataDirectory, "catalogue", "latest.json"),
                         http, Diagnostics.Error, cancel.Token);
-                    catalogue = signedCatalogue;
                     Task completed = await Task.WhenAny(probe, probeDeadline);
                     cancel.Token.ThrowIfCancellationRequested();
                     if (completed == probe) {
@@ -872,8 +870,7 @@ namespace TorriVel.Imager.Windows {
                 await RunOperation("create", T("正在准备镜像", "Preparing image"), async token => {
                     if (!localImage) {
                         operationStage = "download";
-                        string downloaded = await ImageDownload.DownloadAsync(image, ImageDirectory, http, OperationProgress(token, download: true), token);
-                        localPath = downloaded;
+                        localPath = await ImageDownload.DownloadAsync(image, ImageDirectory, http, OperationProgress(token, download: true), token);
                         operationStage = "confirm";
                         await Telemetry.RecordAsync("download_result", "success", "download", image.Id, catalogue?.CatalogueVersion);
                     }
@@ -1353,8 +1350,8 @@ namespace TorriVel.Imager.Windows {
 	            detail.FontWeight = FontWeights.Normal;
 	            panel.Children.Add(detail);
 	            button.Content = LeadingIcon(glyph, panel, UiTheme.Muted);
-            button.HorizontalContentAlignment = System.Windows.HorizontalAlignment.Stretch;
-            button.HorizontalAlignment = System.Windows.HorizontalAlignment.Stretch;
+            button.HorizontalContentAlignment = HorizontalAlignment.Stretch;
+            button.HorizontalAlignment = HorizontalAlignment.Stretch;
             button.MaxWidth = double.PositiveInfinity;
             button.Padding = new Thickness(12);
             button.Margin = new Thickness(0, 0, 8, 8);
@@ -1406,12 +1403,12 @@ namespace TorriVel.Imager.Windows {
             var panel = new StackPanel { Margin = new Thickness(0, 10, 0, 10) };
             var grid = new WrapPanel();
             foreach (var item in ReleaseDetails.Rows(image, zh)) {
-                var cell = new StackPanel { Width = item.Item1 == "Codename" ? 236 : 164, Margin = new Thickness(0, 0, 16, 12) };
-                var label = Text(item.Item2, 12, UiTheme.Muted);
+                var cell = new StackPanel { Width = item.Key == "Codename" ? 236 : 164, Margin = new Thickness(0, 0, 16, 12) };
+                var label = Text(item.Label, 12, UiTheme.Muted);
                 label.Margin = new Thickness(0, 0, 0, 4);
-                var value = Text(item.Item3, 14);
+                var value = Text(item.Value, 14);
                 value.Margin = new Thickness(0);
-                AutomationProperties.SetAutomationId(value, "Release" + item.Item1);
+                AutomationProperties.SetAutomationId(value, "Release" + item.Key);
                 cell.Children.Add(label); cell.Children.Add(value);
                 grid.Children.Add(cell);
             }
@@ -1452,9 +1449,8 @@ namespace TorriVel.Imager.Windows {
             SetThreadExecutionState(0x80000001);
             try {
                 await RunOperation("download", T("正在下载镜像", "Downloading image"), async token => {
-                    string path = await ImageDownload.DownloadAsync(image, ImageDirectory, http,
+                    localPath = await ImageDownload.DownloadAsync(image, ImageDirectory, http,
                         OperationProgress(token, download: true), token);
-                    localPath = path;
                     token.ThrowIfCancellationRequested();
                     notice = T("镜像已保存并通过校验。你可以打开所在文件夹，或继续制作 U 盘。尚未写入任何设备。",
                         "Image saved and verified. Open its folder or continue to create a USB drive. "
@@ -1465,8 +1461,8 @@ namespace TorriVel.Imager.Windows {
         }
 
 
-        private TorriVel.Imager.Core.SelectionFlow CurrentSelection()
-            => TorriVel.Imager.Core.SelectionFlow.ForHardware(profile, choosingOther, cpuAnswer,
+        private SelectionFlow CurrentSelection()
+            => SelectionFlow.ForHardware(profile, choosingOther, cpuAnswer,
                 graphicsAnswer, catalogue);
 
         private void SelectionActions(params Button[] buttons) {
@@ -1476,24 +1472,24 @@ namespace TorriVel.Imager.Windows {
             selectionBar.Child = row; selectionBar.Visibility = Visibility.Visible;
         }
 
-        private void QuestionActions(TorriVel.Imager.Core.SelectionFlow decision) {
+        private void QuestionActions(SelectionFlow decision) {
             if (busy || navigation.Current != WorkflowPage.Questions) return;
             var next = decision?.Next ?? (catalogue?.Images.Any(image => !image.Retired) == true
-                ? TorriVel.Imager.Core.SelectionNext.ManualList : TorriVel.Imager.Core.SelectionNext.LocalImage);
-            var local = Button("使用镜像文件", "Use an image file", ChooseLocalAsync, next == TorriVel.Imager.Core.SelectionNext.LocalImage, "\uE8B7");
+                ? SelectionNext.ManualList : SelectionNext.LocalImage);
+            var local = Button("使用镜像文件", "Use an image file", ChooseLocalAsync, next == SelectionNext.LocalImage, "\uE8B7");
             AutomationProperties.SetAutomationId(local, "QuestionLocalImage");
-            if (next == TorriVel.Imager.Core.SelectionNext.LocalImage)
+            if (next == SelectionNext.LocalImage)
                 SelectionActions(RetryCatalogueButton(), local);
             else {
                 var manual = Button("手动选择镜像", "Choose image manually", BrowseHardwareImages,
-                    next == TorriVel.Imager.Core.SelectionNext.ManualList, "\uE80A");
+                    next == SelectionNext.ManualList, "\uE80A");
                 AutomationProperties.SetAutomationId(manual, "ManualImageChoice");
-                if (next == TorriVel.Imager.Core.SelectionNext.Recommendation) {
+                if (next == SelectionNext.Recommendation) {
                     var use = Button("使用推荐版本", "Use recommended image", ContinueHardwareAsync, true, "\uE72A");
                     AutomationProperties.SetAutomationId(use, "SelectRecommendation");
                     SelectionActions(local, manual, use);
                     var actions = new StackPanel();
-                    var summary = Text((T("推荐：", "Recommended: ")) + decision.Image.Label + (decision.NeedsTrial ? T(" · 先从 U 盘试用", " · try from USB first") : ""), 13);
+                    var summary = Text(T("推荐：", "Recommended: ") + decision.Image.Label + (decision.NeedsTrial ? T(" · 先从 U 盘试用", " · try from USB first") : ""), 13);
                     summary.Margin = new Thickness(24, 8, 24, 0);
                     AutomationProperties.SetAutomationId(summary, "RecommendationActionSummary");
                     var existing = selectionBar.Child; selectionBar.Child = null;
@@ -1513,9 +1509,9 @@ namespace TorriVel.Imager.Windows {
         private Task ContinueHardwareAsync() {
             if (busy) return Task.CompletedTask;
             var decision = CurrentSelection();
-            return decision.Next == TorriVel.Imager.Core.SelectionNext.Recommendation
+            return decision.Next == SelectionNext.Recommendation
                 ? SelectImage(decision.Image, decision.NeedsTrial ? decision.Reason : null)
-                : (decision.Next == TorriVel.Imager.Core.SelectionNext.ManualList
+                : (decision.Next == SelectionNext.ManualList
                     ? BrowseHardwareImages() : ChooseLocalAsync());
         }
 

@@ -3,6 +3,7 @@ using System.IO;
 using System.Linq;
 using System.Runtime.InteropServices;
 using System.Threading;
+using System.Threading.Tasks;
 using System.Windows;
 using TorriVel.Imager.Core;
 
@@ -57,18 +58,18 @@ namespace TorriVel.Imager.Windows {
     static class Telemetry {
         static readonly string Session = Guid.NewGuid().ToString();
 
-        public static async System.Threading.Tasks.Task RecordAsync(string name, string outcome, string stage, string variantId, string catalogueVersion) {
+        public static async Task RecordAsync(string name, string outcome, string stage, string variantId, string catalogueVersion) {
             try {
-                var settings = Newtonsoft.Json.JsonConvert.DeserializeObject<Core.CatalogueConfiguration>(
-                    System.IO.File.ReadAllText(System.IO.Path.Combine(AppDomain.CurrentDomain.BaseDirectory,
+                var settings = Newtonsoft.Json.JsonConvert.DeserializeObject<CatalogueConfiguration>(
+                    File.ReadAllText(Path.Combine(RuntimePaths.Directory,
                         "configuration", "catalogue-config.json")));
                 if (string.IsNullOrEmpty(settings?.TelemetryUrl)) return;
-                var endpoint = Core.SecureHttp.HttpsUri(settings.TelemetryUrl);
+                var endpoint = SecureHttp.HttpsUri(settings.TelemetryUrl);
                 using (var handler = new System.Net.Http.HttpClientHandler { AllowAutoRedirect = false })
                 using (var client = new System.Net.Http.HttpClient(handler) { Timeout = TimeSpan.FromSeconds(3) })
                 using (var content = new System.Net.Http.StringContent(Newtonsoft.Json.JsonConvert.SerializeObject(new {
-                    schemaVersion = 1, session = Session, sentAt = System.DateTimeOffset.UtcNow, events = new[] { new {
-                        id = System.Guid.NewGuid().ToString(), time = System.DateTimeOffset.UtcNow,
+                    schemaVersion = 1, session = Session, sentAt = DateTimeOffset.UtcNow, events = new[] { new {
+                        id = Guid.NewGuid().ToString(), time = DateTimeOffset.UtcNow,
                         version = "0.8.1", windows = Environment.OSVersion.Version.ToString(),
                         catalogue = catalogueVersion,
                         name, outcome, stage, variant = variantId
