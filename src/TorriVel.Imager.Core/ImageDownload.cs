@@ -72,7 +72,7 @@ public static class ImageDownload {
                 if(range==null||range.Unit!="bytes"||range.From!=completed||range.To!=image.CompressedSize-1||range.Length!=image.CompressedSize)
                 {File.Delete(partial);throw new IOException("The server returned an invalid download range. Try again.");}
             }
-            else { if(response.StatusCode==HttpStatusCode.RequestedRangeNotSatisfiable&&File.Exists(partial))File.Delete(partial); throw new ImageOperationException("download_http","Download failed: HTTP "+(int)response.StatusCode+". Try again."); }
+            else { if(response.StatusCode==HttpStatusCode.RequestedRangeNotSatisfiable&&File.Exists(partial))File.Delete(partial); throw new ImageOperationException("download_http","Download failed: HTTP "+status+". Try again."); }
             if(response.Content.Headers.ContentLength.HasValue&&response.Content.Headers.ContentLength.Value!=image.CompressedSize-completed) throw new ImageOperationException("download_size_mismatch","The download size differs from the signed catalogue.");
             if(Environment.OSVersion.Platform==PlatformID.Win32NT&&new DriveInfo(Path.GetPathRoot(directory)!).AvailableFreeSpace<image.CompressedSize-completed) throw new ImageOperationException("storage_full","Not enough free storage space for the restarted download.");
             using var network=await response.Content.ReadAsStreamAsync().ConfigureAwait(false);

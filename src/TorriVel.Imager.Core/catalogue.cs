@@ -39,7 +39,7 @@ namespace TorriVel.Imager.Core
         public bool Removable { get; set; }
         public bool System { get; set; }
 
-        [Newtonsoft.Json.JsonIgnore]
+        [JsonIgnore]
         public uint DiskNumber => uint.Parse(Id.Split('-')[2], CultureInfo.InvariantCulture);
 
         public override string ToString()

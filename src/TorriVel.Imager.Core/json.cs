@@ -45,7 +45,7 @@ namespace TorriVel.Imager.Core
             foreach (JToken item in entries)
             {
                 JToken system = item["system"];
-                if (system == null || system.Type != JTokenType.Boolean || item["system"].Value<bool>())
+                if (system == null || system.Type != JTokenType.Boolean || system.Value<bool>())
                     throw new InvalidOperationException("A protected drive was returned.");
             }
             TargetDevice[] devices = entries.ToObject<TargetDevice[]>();
